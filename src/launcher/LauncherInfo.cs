@@ -1,0 +1,12 @@
+namespace Destiny.Launcher
+{
+    /// <summary>
+    /// Static launcher identity/config constants.
+    /// </summary>
+    public static class LauncherInfo
+    {
+        public const string Version = "0.2.2.0";
+        public const string DefaultBase = "https://game-portal.example/";
+        public const string MutexName = "Destiny Shell";
+    }
+}
