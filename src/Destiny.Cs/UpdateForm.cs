@@ -184,7 +184,7 @@ namespace Destiny.Launcher
             if (error == null)
             {
                 Result = result;
-                Outcome = result.SelfUpdated ? UpdateOutcome.SelfUpdated : UpdateOutcome.Updated;
+                Outcome = result.SelfUpdated ? UpdateOutcome.SelfUpdated : UpdateOutcome.Ready;
                 // заставка держится хотя бы секунду
                 int left = 1000 - (int)(DateTime.Now - _shownAt).TotalMilliseconds;
                 if (left > 0)

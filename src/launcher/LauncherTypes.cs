@@ -33,5 +33,6 @@ namespace Destiny.Launcher
         Skipped,
         SelfUpdated,
         Cancelled,
+        Failed,
     }
 }

@@ -9,7 +9,7 @@ namespace Destiny.Launcher
     public sealed class Options
     {
         /// <summary>Адрес обновления (--base): только https или http на 127.0.0.1.</summary>
-        public Uri Base = new Uri("https://game-server.example/");
+        public Uri Base = new Uri(LauncherInfo.DefaultBase);
 
         /// <summary>Настройки тоннеля (--tunnel).</summary>
         public TunnelConfig Tunnel = new TunnelConfig();
