@@ -1,4 +1,4 @@
-// Стенд: вместо ActiveX Shockwave Flash (src/launcher/Interop/FlashPlayer.cs), который под Mono
+// Стенд: вместо ActiveX Shockwave Flash (src/Interop/FlashPlayer.cs), который под Mono
 // не разместить. Те же члены: показывает, какой ролик ему дали, и сообщает состояние 4
 // (загружен), когда такой файл есть. Собирается при FlashStandIn=true (по умолчанию вне Windows).
 using System;
