@@ -20,7 +20,7 @@ namespace Destiny.Launcher
                 return 1;
             }
             Log.Open(opt.LogFile);
-            Log.Write("Лаунчер 0.2.2.0, папка " + opt.Root + ", обновление " + opt.Base);
+            Log.Write("Лаунчер " + LauncherInfo.Version + ", папка " + opt.Root + ", обновление " + opt.Base);
 
             // включить TLS 1.2, если протокол задан явно и TLS 1.2 в нём нет
             System.Net.SecurityProtocolType sp = System.Net.ServicePointManager.SecurityProtocol;
@@ -30,12 +30,12 @@ namespace Destiny.Launcher
             bool restart = false;
             int code;
             bool createdNew;
-            using (Mutex single = new Mutex(true, "Destiny Shell", out createdNew))
+            using (Mutex single = new Mutex(true, LauncherInfo.MutexName, out createdNew))
             {
                 if (!createdNew)
                 {
                     // второй запуск — показать окно уже работающего лаунчера
-                    Log.Write("Уже запущен (мьютекс «Destiny Shell») — выношу вперёд работающее окно");
+                    Log.Write("Уже запущен (мьютекс «" + LauncherInfo.MutexName + "») — выношу вперёд работающее окно");
                     Log.Close();
                     if (!opt.UpdateOnly && !opt.TunnelOnly)
                         MainForm.PostMessage(MainForm.HWND_BROADCAST, MainForm.ShowExistingMessage,

@@ -26,7 +26,7 @@ namespace Destiny.Launcher
         public SkinTitleBar(Form form)
         {
             _form = form;
-            Height = 30;
+            Height = Skin.TitleHeight;
             Dock = DockStyle.Top;
             form.TextChanged += (s, e) => Invalidate();
             form.Resize += (s, e) => Invalidate();

@@ -20,7 +20,7 @@ namespace Destiny.Launcher
 
         public SkinToolBar()
         {
-            Height = 24;
+            Height = Skin.ToolbarHeight + Skin.BevelHeight;
             Dock = DockStyle.Top;
         }
 
