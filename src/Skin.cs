@@ -63,11 +63,11 @@ namespace Destiny.Launcher
             if (dst.Width <= 0 || dst.Height <= 0) return;
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
-            int w = Math.Min(fix.Left, dst.Width / 2), e = Math.Min(fix.Right, dst.Width - w);
-            int h1 = Math.Min(fix.Top, dst.Height / 2), h2 = Math.Min(fix.Bottom, dst.Height - h1);
-            int[] dx = { dst.Left, dst.Left + w, dst.Right - e, dst.Right };
+            int left = Math.Min(fix.Left, dst.Width / 2), right = Math.Min(fix.Right, dst.Width - left);
+            int top = Math.Min(fix.Top, dst.Height / 2), bottom = Math.Min(fix.Bottom, dst.Height - top);
+            int[] dx = { dst.Left, dst.Left + left, dst.Right - right, dst.Right };
             int[] sx = { src.Left, src.Left + fix.Left, src.Right - fix.Right, src.Right };
-            int[] dy = { dst.Top, dst.Top + h1, dst.Bottom - h2, dst.Bottom };
+            int[] dy = { dst.Top, dst.Top + top, dst.Bottom - bottom, dst.Bottom };
             int[] sy = { src.Top, src.Top + fix.Top, src.Bottom - fix.Bottom, src.Bottom };
             for (int row = 0; row < 3; row++)
                 for (int col = 0; col < 3; col++)

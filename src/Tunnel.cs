@@ -124,11 +124,11 @@ namespace Destiny.Launcher
                     throw new AuthenticationException("сервер согласился только на " + ssl.SslProtocol);
                 Log.Write("Туннель #" + id + " " + r.Name + ": " + ssl.SslProtocol + " установлен");
 
-                var local2 = local.GetStream();
+                var localStream = local.GetStream();
                 // вход в мир смотрим на всех маршрутах, кроме входа: кадр 0x39 с последним байтом 02
                 mode = r.Name == "auth" ? null : new ModeSniffer { Owner = this, Id = id };
-                var up = Pump(local2, ssl, null, mode);         // клиент → сервер, тихо
-                var down = Pump(ssl, local2, r.Name + " #" + id, null);
+                var up = Pump(localStream, ssl, null, mode);         // клиент → сервер, тихо
+                var down = Pump(ssl, localStream, r.Name + " #" + id, null);
                 await Task.WhenAny(up, down).ConfigureAwait(false);
             }
             catch (Exception e) { if (!_closed) Log.Write("Туннель #" + id + " " + r.Name + ": " + Short(e)); }
@@ -208,7 +208,7 @@ namespace Destiny.Launcher
 
         private static string Short(Exception e)
         {
-            while (e.InnerException != null && (e is AggregateException || e is AuthenticationException && e.InnerException != null))
+            while (e.InnerException != null && (e is AggregateException || e is AuthenticationException))
                 e = e.InnerException;
             return e.GetType().Name + ": " + e.Message;
         }
