@@ -1,7 +1,7 @@
 namespace Destiny.Launcher
 {
     /// <summary>
-    /// Static launcher identity/config constants.
+    /// Постоянные лаунчера: версия, адрес обновления по умолчанию, имя мьютекса.
     /// </summary>
     public static class LauncherInfo
     {

@@ -24,7 +24,7 @@ namespace Destiny.Launcher
     }
 
     /// <summary>
-    /// Исход проверки обновлений при старте лончера.
+    /// Исход проверки обновлений при старте лаунчера.
     /// </summary>
     public enum UpdateOutcome
     {

@@ -101,7 +101,7 @@ namespace Destiny.Launcher
         /// <summary>Цитирование аргументов для CommandLineToArgvW (для перезапуска после самообновления).</summary>
         private static string QuoteArgs(string[] args)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (string a in args)
             {
                 if (sb.Length > 0) sb.Append(' ');

@@ -10,17 +10,17 @@ namespace Destiny.Launcher
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface IShockwaveFlashEvents
     {
-        [DispId(unchecked((int)0xFFFFFD9F))]        // -609 OnReadyStateChange
+        [DispId(-609)]        // OnReadyStateChange
         void OnReadyStateChange(int newState);
 
-        [DispId(0x7A6)]                              // 1958 OnProgress
+        [DispId(1958)]        // OnProgress
         void OnProgress(int percentDone);
 
-        [DispId(0x96)]                               // 150 FSCommand
+        [DispId(150)]         // FSCommand
         void FSCommand([MarshalAs(UnmanagedType.BStr)] string command,
                        [MarshalAs(UnmanagedType.BStr)] string args);
 
-        [DispId(0xC5)]                               // 197 FlashCall
+        [DispId(197)]         // FlashCall
         void FlashCall([MarshalAs(UnmanagedType.BStr)] string request);
     }
 }
